@@ -19,11 +19,13 @@ namespace EvveTra.Cobalt.Configurator.Tests
         static readonly string[] Fields = { "Default User ID", "Password", "Last User ID", "Hint" };
         readonly Licensing lic = new Licensing();
         readonly string sVol;
+        readonly string sTrialKey;
 
         public LicensingTests()
         {
             sVol = (string)Call("GetHDDSerialNumber", "c:\\");
-            Registry.CurrentUser.DeleteSubKeyTree("Identities\\" + Call("Encrypt", sVol, sVol), false);
+            sTrialKey = "Identities\\" + Call("Encrypt", sVol, sVol);
+            Registry.CurrentUser.DeleteSubKeyTree(sTrialKey, false);
             MessageShown(true);
         }
 
@@ -40,7 +42,7 @@ namespace EvveTra.Cobalt.Configurator.Tests
 
         RegistryKey OpenTrial()
         {
-            return Registry.CurrentUser.OpenSubKey("Identities\\" + Call("Encrypt", sVol, sVol) + "\\Software", true);
+            return Registry.CurrentUser.OpenSubKey(sTrialKey + "\\Software", true);
         }
 
         string[] Values()
@@ -53,7 +55,7 @@ namespace EvveTra.Cobalt.Configurator.Tests
         void WriteTrial(DateTime installed, DateTime lastAccess, string sMaxDays)
         {
             string[] clear = { "!" + installed.ToShortDateString(), "@" + lastAccess.ToShortDateString(), "#" + sMaxDays, "$False" };
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Identities\\" + Call("Encrypt", sVol, sVol) + "\\Software"))
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(sTrialKey + "\\Software"))
                 for (int i = 0; i < Fields.Length; i++)
                     key.SetValue(Fields[i], Call("Encrypt", clear[i], sVol));
         }
