@@ -305,9 +305,9 @@ namespace EvveTra.Cobalt.Configurator
 			cSP.Key						=	pdb.GetBytes(32);
 			cSP.IV						=	pdb.GetBytes(16);
 			// Use Rijndael to decrypt the data.
-			CryptoStream    cStream		= new CryptoStream(fout, cSP.CreateDecryptor(), CryptoStreamMode.Write);;
+			CryptoStream    cStream		= new CryptoStream(fout, cSP.CreateDecryptor(), CryptoStreamMode.Write);
 
-			int		iBlockSize				=	(0x10)<<8;
+			int		iBlockSize				=	4096;
 			byte[]	arrData					=	new byte[iBlockSize];
 			int		iReads					=	0;
 
